@@ -351,6 +351,12 @@ namespace GW7472Utility
                     mEncapsulationHeader.Options = 0x00000000;
                     mSendMsgBufer = StructToBytes(mEncapsulationHeader);
                     break;
+                // Bare headers too; every field but Command stays zero from the reset above.
+                case EncapsulationCommands.ListServices:
+                case EncapsulationCommands.ListInterfaces:
+                    mEncapsulationHeader.Command = (ushort)command;
+                    mSendMsgBufer = StructToBytes(mEncapsulationHeader);
+                    break;
                 // Registration sends a zero context, and the reply check in ReceiveEncapsulation
                 // demands zero back.
                 case EncapsulationCommands.RegisterSession:
@@ -384,10 +390,11 @@ namespace GW7472Utility
                     // The 8 counts the request bytes in data; data.Length is not consulted. For
                     // 0x33 and 0x99 the settings size is added below.
                     mDataCommonPacketFormat.Length = 8;
-                    // Only 0x32, 0x33 and 0x99 build a data item here.
+                    // 0x33 and 0x99 add the settings. Any other request goes out as it is.
                     switch (data[0])
                     {
                         case 0x32:
+                        default:
                             mSendMsgBufer = Combine(mDataCommonPacketFormat, data);
                             break;
                         case 0x33:
