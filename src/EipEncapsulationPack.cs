@@ -598,12 +598,11 @@ namespace GW7472Utility
                                         // mConfigureData is assigned before the CRC check and
                                         // keeps these bytes whether or not the check passes.
                                         mConfigureData = (ConfigureData)BytesToStruct(rxbuf, mConfigureData.GetType());
-                                        int BQ25619Length = Marshal.SizeOf(mConfigureData);
                                         // A zero result over the whole struct, stored CRC
                                         // included, is taken as a match. On a mismatch the same
                                         // bytes are tried as the older 962-byte layout, which
                                         // needs more data than the 588-byte one.
-                                        if (mCrc16.Start(rxbuf, 0, BQ25619Length) != 0)
+                                        if (mCrc16.Start(rxbuf, 0, Marshal.SizeOf(mConfigureData)) != 0)
                                         {
                                             if (rxbuf.Length < Marshal.SizeOf(typeof(v198bfr_ConfigureData)))
                                             {
@@ -611,8 +610,7 @@ namespace GW7472Utility
                                                 break;
                                             }
                                             v198bfr_mConfigureData = (v198bfr_ConfigureData)BytesToStruct(rxbuf, v198bfr_mConfigureData.GetType());
-                                            int v198bfr_Length = Marshal.SizeOf(v198bfr_mConfigureData);
-                                            if (mCrc16.Start(rxbuf, 0, v198bfr_Length) != 0)
+                                            if (mCrc16.Start(rxbuf, 0, Marshal.SizeOf(v198bfr_mConfigureData)) != 0)
                                                 ret = false;
                                         }
                                         break;
