@@ -497,7 +497,7 @@ namespace GW7472Utility
                     mSessionCommandSpecificData = (SessionCommandSpecificData)BytesToStruct(rxbuf, (mSessionCommandSpecificData.GetType()));
                     // Only an exact echo (length 4, zero status and context, version 1, no flags)
                     // stores the handle. Otherwise mSessionHandle keeps its earlier value.
-                    if (mEncapsulationHeader.Command == 0x0065 &&
+                    if (mEncapsulationHeader.Command == (ushort)EncapsulationCommands.RegisterSession &&
                         mEncapsulationHeader.Length == 0x0004 &&
                         mEncapsulationHeader.Status == 0x00000000 &&
                         mEncapsulationHeader.SenderContext == 0x0000000000000000 &&
@@ -534,7 +534,7 @@ namespace GW7472Utility
                     rxbuf = Separate(rxbuf, mListIdentityData.NameLength);
                     // The header is checked only after the name is copied, so Data is refreshed
                     // even for a rejected reply.
-                    if ((mEncapsulationHeader.Command == 0x0063 &&
+                    if ((mEncapsulationHeader.Command == (ushort)EncapsulationCommands.ListIdentity &&
                         mEncapsulationHeader.SessionHandle == 0x00000000 &&
                         mEncapsulationHeader.Status == 0x00000000 &&
                         mEncapsulationHeader.SenderContext == 0x0000000000000000 &&
@@ -554,7 +554,7 @@ namespace GW7472Utility
                     rxbuf = Separate(rxbuf, Marshal.SizeOf(mCommandSpecificData));
                     // Besides the echo checks, at least 10 bytes (item count plus two 4-byte item
                     // headers) must follow before they are read.
-                    if (mEncapsulationHeader.Command == 0x006F &&
+                    if (mEncapsulationHeader.Command == (ushort)EncapsulationCommands.SendRRData &&
                         mEncapsulationHeader.SessionHandle == mSessionHandle &&
                         mEncapsulationHeader.Status == 0x00000000 &&
                         mEncapsulationHeader.SenderContext == mSenderContext &&
