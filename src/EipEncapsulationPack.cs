@@ -9,12 +9,12 @@ namespace GW7472Utility
     public class EipEncapsulationPack
     {
         //EIP Encapsulation Commands
+        /// <summary>
+        /// Values are the wire command codes. ReceiveEncapsulation casts the reply's Command to
+        /// this enum, and codes it does not handle fall through its switch.
+        /// </summary>
         public enum EncapsulationCommands : int
         {
-            /// <summary>
-            /// Values are the wire command codes. ReceiveEncapsulation casts the reply's Command to
-            /// this enum, and codes it does not handle fall through its switch.
-            /// </summary>
             Nop = 0x0000,
             ListServices = 0x0004,
             ListIdentity = 0x0063,
@@ -78,12 +78,12 @@ namespace GW7472Utility
         }
         
         //SendRRData Sepcific Format
+        /// <summary>
+        /// This is the 4-byte item header. Length counts only the item data that follows it.
+        /// </summary>
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         public struct CommonPacketFormat
         {
-            /// <summary>
-            /// This is the 4-byte item header. Length counts only the item data that follows it.
-            /// </summary>
             public ushort TypeID;
             public ushort Length;
             //data[n]
